@@ -19,10 +19,10 @@ namespace SynchroExecute
         static void Main(string[] args)
         {
                 // Creo il percorso dov è collocato il file con i dati 
-                string mainDirectoryPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
-                // CodeBase is a file: URI, so the directory may still carry its scheme. data.xml
+                string mainDirectoryPath = Path.GetDirectoryName(new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath);
+                // CodeBase is a file: URI, whose local path is taken. data.xml
                 // must sit next to the executable.
-                string XMLFile = mainDirectoryPath + @"\data.xml";
+                string XMLFile = Path.Combine(mainDirectoryPath, "data.xml");
                 var xDoc = XDocument.Load(XMLFile);
                 // Only the first data element is used. If none exists, FirstOrDefault returns null
                 // and the next line throws before anything is synced.
@@ -113,10 +113,9 @@ namespace SynchroExecute
 
 
                 
-                // The handler is attached only to the local provider, so failed changes applied on
-                // the server side are not printed.
                 SqlSyncProvider cmtProvider = (SqlSyncProvider)syncOrchestrator.LocalProvider;
                 cmtProvider.ApplyChangeFailed += new EventHandler<DbApplyChangeFailedEventArgs>(Program_ApplyChangeFailed);
+                ((SqlSyncProvider)syncOrchestrator.RemoteProvider).ApplyChangeFailed += new EventHandler<DbApplyChangeFailedEventArgs>(Program_ApplyChangeFailed);
 
 
             
@@ -124,9 +123,7 @@ namespace SynchroExecute
                 try
                 {
                     SyncOperationStatistics syncStats = syncOrchestrator.Synchronize();
-                    // Only the download-side counts are reported, so with Upload alone this prints
-                    // 0 applied and 0 failed even when rows were sent.
-                    connectionCmt = "Sincronizzazione avvenuta con successo \n\n" + syncStats.DownloadChangesApplied + " aggiornamenti effettuati \n" + syncStats.DownloadChangesFailed + " aggiornamenti falliti\n";
+                    connectionCmt = "Sincronizzazione avvenuta con successo \n\n" + (syncStats.UploadChangesApplied + syncStats.DownloadChangesApplied) + " aggiornamenti effettuati \n" + (syncStats.UploadChangesFailed + syncStats.DownloadChangesFailed) + " aggiornamenti falliti\n";
                 }
                 catch (Exception ex)
                 {
