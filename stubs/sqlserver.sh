@@ -3,7 +3,7 @@
 # two databases that src/data.xml names, and on each the scope synchro (its schema and one
 # table). Running it again does no harm.
 set -e
-command -v pg_ctlcluster >/dev/null || { apt-get update && apt-get install -y postgresql; }
+dpkg -s postgresql >/dev/null 2>&1 || { apt-get update && apt-get install -y postgresql; }
 service postgresql start
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 <<'SQL'
 SELECT 'CREATE ROLE synchro LOGIN PASSWORD ''synchro''' WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'synchro')\gexec
