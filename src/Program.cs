@@ -129,7 +129,8 @@ namespace SynchroExecute
                 {
                     Console.WriteLine("#### ERRORE ####" + ex.Message );
                     // Every exception ends the run with only its message. Nothing is rethrown, and
-                    // the exit code stays 0.
+                    // the exit code is 1.
+                    Environment.ExitCode = 1;
                     connectionCmt = "Sincronizzazione fallita ->: \n\n" + ex.Message;
                 }
                 Console.WriteLine(connectionCmt);

@@ -56,6 +56,8 @@ namespace SynchroExecute.Tests
         public void WrongPasswordFails()
         {
             Assert.Contains("Sincronizzazione fallita", Run("download", "wrong"));
+            Assert.Equal(1, Environment.ExitCode);
+            Environment.ExitCode = 0;
         }
     }
 }
