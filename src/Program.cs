@@ -57,7 +57,7 @@ namespace SynchroExecute
 
 
 
-                // Mi creo le stringhe di connessione a cmt e client
+                // Mi creo le stringhe di connessione a cmt e server
                 String connectionCmt=
                      String.Format(
                     @"Data Source={0};initial catalog={1};integrated security=false;persist security info=True;User ID={2};Password={3}",
@@ -71,14 +71,14 @@ namespace SynchroExecute
 
 
 
-                String connectionClient =
+                String connectionServer =
                     String.Format(
                     @"Data Source={0};initial catalog={1};integrated security=false;persist security info=True;User ID={2};Password={3}",
                     sourceServer,
                     databaseServer,
                     userServer,
                     passwordServer);
-                SqlConnection scopeConn = new SqlConnection(connectionClient);
+                SqlConnection serverConn = new SqlConnection(connectionServer);
 
 
 
@@ -90,7 +90,7 @@ namespace SynchroExecute
                 // server connection. Both providers use scopedescription as the scope name. The
                 // globalname value is read but never used.
                 syncOrchestrator.LocalProvider = new SqlSyncProvider(ruleName, cmtConn);
-                syncOrchestrator.RemoteProvider = new SqlSyncProvider(ruleName, scopeConn);
+                syncOrchestrator.RemoteProvider = new SqlSyncProvider(ruleName, serverConn);
 
             // in base al valore della direzione imposto la direzione opportuna
                 if (uploadChecked == "true")
