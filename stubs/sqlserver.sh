@@ -4,6 +4,7 @@
 # table). Running it again does no harm.
 set -e
 dpkg -s postgresql >/dev/null 2>&1 || { apt-get update && apt-get install -y postgresql; }
+pg_isready -q || rm -f /run/postgresql/.s.PGSQL.5432.lock # stale after a reboot
 service postgresql start
 runuser -u postgres -- psql -q -v ON_ERROR_STOP=1 <<'SQL'
 SELECT 'CREATE ROLE synchro LOGIN PASSWORD ''synchro''' WHERE NOT EXISTS (SELECT FROM pg_roles WHERE rolname = 'synchro')\gexec
